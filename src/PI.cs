@@ -288,8 +288,9 @@ namespace T.ProtocolDriver
             try
             {
                 // Disconnects the old session. Connect is lazy, so the next BuildCommand
-                // reconnects using the node configuration.
+                // reconnects using the configuration of the node's current station.
                 Servers[drvNode.Name.ToLower()].Disconnect();
+                Servers[drvNode.Name.ToLower()] = new ConnectionInfo(drvNode.CurrentStation.StrValue);
             }
             catch (Exception e)
             {

@@ -119,7 +119,7 @@ namespace T.ProtocolDriver
             try
             {
                 ServerDictionary.Initialize();
-                string config = node.PrimaryStation.StrValue;
+                string config = node.CurrentStation.StrValue;
                 string serverIP;
                 string serverName;
                 string afDatabase;
@@ -393,14 +393,15 @@ namespace T.ProtocolDriver
 
         public override void SetCurrentNode(DrvNode drvNode)
         {
+            this.isSwitching = false;
         }
 
         public override void SwitchRedundancy(bool shouldBePrimary, DrvNode drvNode)
         {
             try
             {
-                // Guards against re-entry while a switch is running. This class's SetCurrentNode
-                // is empty, so isSwitching stays true after a full switch.
+                // Guards against re-entry while a switch is running. SetCurrentNode clears the
+                // flag when the switch is done.
                 if (isSwitching)
                 {
                     return;

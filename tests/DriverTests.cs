@@ -48,5 +48,36 @@ namespace PI.Tests
                 Assert.InRange(item.TagTimeStamp, started, DateTimeOffset.UtcNow);
             });
         }
+
+        static object ReadOne(IProtocol driver, DrvNode node, string address)
+        {
+            SessionMsg msg = Host.Message(driver, node.Name, eCmdType.Read, address);
+            Assert.Equal(eReturn.OK, driver.BuildCommand(msg));
+            return msg.Block.ListItems[0].ItemValue.ObjValue;
+        }
+
+        /// <summary>
+        /// The first request names the station already current: no switch, the primary's server keeps answering.
+        /// Then to the secondary and back; PI_V0 drops the node at a switch, and the host's next InitNode connects it.
+        /// </summary>
+        [Theory]
+        [InlineData("PI")]
+        [InlineData("PI_V0")]
+        public void Redundancy_switch_reads_the_current_stations_server(string name)
+        {
+            IProtocol driver = Started(name);
+            DrvNode node = Host.Node("Switch" + name, PISRV01, PISRV02);
+            Assert.Equal(eReturn.OK, driver.InitNode(node));
+
+            foreach ((bool primary, double value) in new[] { (true, 1.5), (false, 2.5), (true, 1.5) })
+            {
+                driver.SwitchRedundancy(primary, node);
+                if (name == "PI_V0")
+                {
+                    Assert.Equal(eReturn.OK, driver.InitNode(node));
+                }
+                Assert.Equal(value, ReadOne(driver, node, "sinusoid"));
+            }
+        }
     }
 }

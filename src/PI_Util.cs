@@ -45,8 +45,7 @@ namespace T.ProtocolDriver
         /// </summary>
         public static PIServer ConnectWithPIServer(string configuration)
         {
-            string afDatabase;
-            PIServer server = new PIServers()[ServerName(configuration, out afDatabase)];
+            PIServer server = new PIServers()[ServerName(configuration, out _)];
             server?.Connect();
             return server;
         }
@@ -56,8 +55,7 @@ namespace T.ProtocolDriver
         /// </summary>
         public static PISystem ConnectWithPISystem(string configuration)
         {
-            string afDatabase;
-            PISystem system = new PISystems()[ServerName(configuration, out afDatabase)];
+            PISystem system = new PISystems()[ServerName(configuration, out _)];
             system?.Connect();
             return system;
         }

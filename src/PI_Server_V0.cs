@@ -416,9 +416,6 @@ namespace T.ProtocolDriver
                 }
 
                 isSwitching = true;
-                // The cached connection is dropped before the station changes, so the next
-                // InitNode builds a connection from the new station.
-                ServerDictionary.Remove(drvNode.Name);
 
                 if (drvNode.CurrentStation == drvNode.PrimaryStation)
                 {
@@ -446,6 +443,9 @@ namespace T.ProtocolDriver
                     drvNode.CurrentStation = shouldBePrimary ? drvNode.PrimaryStation : drvNode.SecondaryStation;
                 }
 
+                // The cached connection is dropped only once the station has changed, so the next
+                // InitNode builds a connection from the new station.
+                ServerDictionary.Remove(drvNode.Name);
                 SetCurrentNode(drvNode);
             }
             catch (Exception e)

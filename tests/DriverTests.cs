@@ -80,8 +80,9 @@ namespace PI.Tests
         }
 
         /// <summary>
-        /// The first request names the station already current: no switch, the primary's server keeps answering.
-        /// Then to the secondary and back; PI_V0 drops the node at a switch, and the host's next InitNode connects it.
+        /// The first request names the station already current: no switch, and the primary's server keeps answering
+        /// with no new InitNode. Then to the secondary and back; PI_V0 drops the node at a switch, and the host's next
+        /// InitNode connects it.
         /// </summary>
         [Theory]
         [InlineData("PI")]
@@ -91,8 +92,10 @@ namespace PI.Tests
             IProtocol driver = Started(name);
             DrvNode node = Host.Node("Switch" + name, PISRV01, PISRV02);
             Assert.Equal(eReturn.OK, driver.InitNode(node));
+            driver.SwitchRedundancy(true, node);
+            Assert.Equal(1.5, ReadOne(driver, node.Name, "sinusoid"));
 
-            foreach ((bool primary, double value) in new[] { (true, 1.5), (false, 2.5), (true, 1.5) })
+            foreach ((bool primary, double value) in new[] { (false, 2.5), (true, 1.5) })
             {
                 driver.SwitchRedundancy(primary, node);
                 if (name == "PI_V0")

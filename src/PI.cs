@@ -180,7 +180,7 @@ namespace T.ProtocolDriver
             for (int i = 0; i < msg.Block.ListItems.Count; i++)
             {
                 object osData = info.FindObject(msg.Block.ListItems[i].Address);
-                if (osData == null)
+                if (info.IsPIServer() ? !(osData is PIPoint) : !(osData is AFAttribute))
                 {
                     TObjectAccess.SetInvalidAddress(msg.Block.ListItems[i].NodeName, msg.Block.ListItems[i].Address);
                     // AddressVar marks the item: -1 unresolved, 1 resolved. The value loop uses it

@@ -137,10 +137,16 @@ namespace PI.Tests
             Assert.Equal(DateTimeOffset.MinValue, nosuch.TagTimeStamp);
             Assert.Equal((int)eTagQuality.ValueGood, sinusoid.TagQuality);
             Assert.Equal(1.5, sinusoid.ItemValue.ObjValue);
+
+            // An AF element is found but is no attribute: unresolved as well.
+            driver.InitNode(Host.Node("PartialAF", Plant, Plant));
+            msg = Host.Message(driver, "PartialAF", eCmdType.Read, "Unit1", "Unit1|Mode");
+            Assert.Equal(eReturn.ValidationError, driver.BuildCommand(msg));
+            Assert.Equal(new object[] { null, "Auto" }, msg.Block.ListItems.Select(item => item.ItemValue.ObjValue));
         }
 
         [Fact]
-        public void PI_writes_points_at_the_tag_time_or_now_and_refuses_unknown_attributes()
+        public void PI_writes_points_at_the_tag_time_or_now_and_refuses_unknown_addresses()
         {
             IProtocol driver = Started("PI");
             DrvNode node = Host.Node("Write", PISRV01, PISRV01);

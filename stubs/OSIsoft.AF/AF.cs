@@ -149,12 +149,13 @@ namespace OSIsoft.AF
     public static class AFObject
     {
         /// <summary>
-        /// The AF attribute at a full path (\\system\database\element|attribute), or null.
+        /// The AF attribute at a full path (\\system\database\element|attribute), any other object of the servers
+        /// (such as an element) as it is, or null.
         /// </summary>
         public static object FindObject(string path)
         {
             PIData data = PIData.Find(path);
-            return data != null && path.Contains('|') ? new AFAttribute(data) : null;
+            return data != null && path.Contains('|') ? new AFAttribute(data) : data;
         }
     }
 }

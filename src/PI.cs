@@ -163,7 +163,7 @@ namespace T.ProtocolDriver
                     {
                         TObjectAccess.SetInvalidAddress(item.NodeName, item.Address);
 
-                        this.TraceError("Invalid write address: '" + msg.Block.FirstItem.Address + "' in node '" + msg.Block.FirstItem.NodeName + "'");
+                        this.TraceError("Invalid write address: '" + item.Address + "' in node '" + msg.Block.FirstItem.NodeName + "'");
                         msg.Error = eDrvError.OutOfRange;
                         // Fixed code that marks a write failure on an address.
                         msg.ErrorCode = -12;
@@ -584,8 +584,9 @@ namespace T.ProtocolDriver
                     }
 
                     // An AF attribute that has no PI point, or a write with writeAlwaysToPiPoints
-                    // off, goes to the attribute itself.
-                    if (piSystem != null && point == null)
+                    // off, goes to the attribute itself. On a data server, an address that is no
+                    // point finds no attribute either, so the write fails.
+                    if (point == null)
                     {
                         (FindObject(item.Address) as AFAttribute).SetValue(new AFValue(item.ItemValue.ObjValue));
                     }

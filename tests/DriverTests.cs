@@ -170,10 +170,12 @@ namespace PI.Tests
             Assert.Equal(tagTime, read.Block.ListItems[0].TagTimeStamp);
 
             driver.InitNode(Host.Node("WriteAF", Plant, Plant));
-            SessionMsg unknown = Host.Message(driver, "WriteAF", eCmdType.Write, "Unit1|Nosuch=1");
-            Assert.Equal(eReturn.Error, driver.BuildCommand(unknown));
-            Assert.Equal(eDrvError.OutOfRange, unknown.Error);
-            Assert.Equal(-12, unknown.ErrorCode);
+            foreach (SessionMsg unknown in new[] { Host.Message(driver, "WriteAF", eCmdType.Write, "Unit1|Nosuch=1"), Host.Message(driver, "Write", eCmdType.Write, "nosuch=1") })
+            {
+                Assert.Equal(eReturn.Error, driver.BuildCommand(unknown));
+                Assert.Equal(eDrvError.OutOfRange, unknown.Error);
+                Assert.Equal(-12, unknown.ErrorCode);
+            }
         }
 
         [Theory]

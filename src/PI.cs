@@ -203,7 +203,7 @@ namespace T.ProtocolDriver
 
 
             AFListResults<PIPoint, AFValue> values = null;
-            AFValues values2 = null;
+            AFValues attributeValues = null;
 
             if (info.IsPIServer())
             {
@@ -211,7 +211,7 @@ namespace T.ProtocolDriver
             }
             else
             {
-                values2 = list.GetValue();
+                attributeValues = list.GetValue();
             }
 
             // On a data server, any per-point error fails the whole block. The AF path has no such
@@ -245,7 +245,7 @@ namespace T.ProtocolDriver
                 }
                 else
                 {
-                    value = values2[index];
+                    value = attributeValues[index];
                 }
 
                 index++;

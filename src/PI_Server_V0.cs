@@ -64,10 +64,10 @@ namespace T.ProtocolDriver
         /// <summary>
         /// Throws if the node is already present; callers check with TryGetValue first.
         /// </summary>
-        public static void Add(string node, object server, string nodeAddres)
+        public static void Add(string node, object server, string nodeAddress)
         {
             PIServerDictionary.Add(node, server);
-            NodeAddressDictionary.Add(node, nodeAddres);
+            NodeAddressDictionary.Add(node, nodeAddress);
         }
 
         /// <summary>
@@ -268,10 +268,10 @@ namespace T.ProtocolDriver
                 }
                 else if (msg.Block.CmdType == eCmdType.Write)
                 {
-                    foreach (DrvItem p in msg.Block.ListItems)
+                    foreach (DrvItem item in msg.Block.ListItems)
                     {
-                        AFAttribute attrib = AFObject.FindObject(nodeAddress + p.Address) as AFAttribute;
-                        attrib.SetValue(new AFValue(p.ItemValue.ObjValue));
+                        AFAttribute attrib = AFObject.FindObject(nodeAddress + item.Address) as AFAttribute;
+                        attrib.SetValue(new AFValue(item.ItemValue.ObjValue));
                     }
                     return eReturn.OK;
                 }
@@ -338,7 +338,7 @@ namespace T.ProtocolDriver
                     // carries the number of failed points.
                     AFListResults<PIPoint, AFValue> values = list.CurrentValue();
 
-                    IList<AFValue> ret = values.Results;
+                    IList<AFValue> results = values.Results;
                     if (values.HasErrors)
                     {
                         msg.Error = eDrvError.OutOfRange;
@@ -350,7 +350,7 @@ namespace T.ProtocolDriver
                     foreach (DrvItem item in msg.Block.ListItems)
                     {
                         // Results follow the PIPointList order, which is built in ListItems order.
-                        AFValue value = ret[index];
+                        AFValue value = results[index];
                         index++;
                         item.ItemValue.ObjValue = PI_Util.ConvertFromArray(value.Value);
                         item.TagQuality = value.IsGood ? (int)eTagQuality.ValueGood : (int)eTagQuality.Invalid;

@@ -327,8 +327,7 @@ namespace T.ProtocolDriver
                         if (point == null)
                         {
                             msg.Error = eDrvError.OutOfRange;
-                            string txt = "PI invalid address: " + item.Address;
-                            tModule.ObjServer.Diagnostics.Trace(TraceType.Operation, txt);
+                            tModule.ObjServer.Diagnostics.Trace(TraceType.Operation, "PI invalid address: " + item.Address);
                             return eReturn.Error;
                         }
                         list.Add(point);
